@@ -72,6 +72,7 @@ namespace tileserver
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             Application.Run(new MyApplicationContext());
+            Environment.Exit(0);
             Application.Run();
         }
         private class MyApplicationContext : ApplicationContext
