@@ -77,6 +77,7 @@ namespace tileserver
             {
                 string str = "<html><body>" + exception.getMessage() + "</body></html>";
                 byte[] buffer = System.Text.Encoding.UTF8.GetBytes(str);
+                response.StatusCode = exception.getCode();
                 response.ContentLength64 = buffer.Length;
                 Stream stream = response.OutputStream;
                 stream.Write(buffer, 0, buffer.Length);

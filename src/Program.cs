@@ -54,7 +54,7 @@ namespace tileserver
             folder=getParameter(args, "-folder");
             port=int.Parse(getParameter(args, "-port"));
             if (existsParameter(args, "-tilesize"))
-                TILE_SIZE=int.Parse(getParameter(args,"-tilesize"));
+                Mercator.TILE_SIZE=TILE_SIZE=int.Parse(getParameter(args,"-tilesize"));
             if (existsParameter(args, "-cache"))
                 cache=int.Parse(getParameter(args, "-cache"));
             if (!existsParameter(args, "-wms"))
