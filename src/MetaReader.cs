@@ -197,7 +197,7 @@ namespace tileserver
             int p1 = datos[apuntador++] & 0xff;
             int p2 = (datos[apuntador++] & 0xff) << 8;
             int p3 = (datos[apuntador++] & 0xff) << 16;
-            int p4 = (datos[apuntador++] & 0xff);
+            int p4 = (datos[apuntador++] & 0xff) << 24;
             int valor = p1 + p2 + p3 + p4;
             return valor;
         }

@@ -30,7 +30,7 @@ namespace tileserver.Tests
             free.Start();
             port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            ProcessStartInfo info = new ProcessStartInfo("mono", "tileserver.exe -folder " + folder + " -extension .meta -port " + port + " " + options);
+            ProcessStartInfo info = new ProcessStartInfo("mono", "tileserver.exe -folder " + folder + " -port " + port + " " + options);
             info.WorkingDirectory = Bin;
             info.UseShellExecute = false;
             if (preload != null)
@@ -143,8 +143,8 @@ namespace tileserver.Tests
                 return image.GetPixel(x, y).ToArgb();
         }
 
-        // one mod_tile metatile holding the given tiles, which all lie in the same 8x8 block
-        public static void WriteMeta(string folder, string layer, int zoom, Dictionary<Point, byte[]> tiles)
+        // one mod_tile metatile holding the given tiles, which all lie in the same 8x8 block, after padding bytes
+        public static void WriteMeta(string folder, string layer, int zoom, Dictionary<Point, byte[]> tiles, int padding = 0)
         {
             int x = 0, y = 0;
             foreach (Point tile in tiles.Keys)
@@ -165,7 +165,7 @@ namespace tileserver.Tests
                 writer.Write(y);
                 writer.Write(zoom);
                 List<byte[]> data = new List<byte[]>();
-                int offset = 20 + 64 * 8;
+                int offset = 20 + 64 * 8 + padding;
                 for (int entry = 0; entry < 64; entry++)
                 {
                     byte[] png;
@@ -176,6 +176,7 @@ namespace tileserver.Tests
                     offset += png.Length;
                     data.Add(png);
                 }
+                writer.Write(new byte[padding]);
                 foreach (byte[] png in data)
                     writer.Write(png);
             }
