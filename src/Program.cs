@@ -50,7 +50,8 @@ namespace tileserver
         {
             if (existsParameter(args, "-name"))
                 Console.Title = getParameter(args, "-name");
-            fileExtension = getParameter(args,"-extension");
+            if (existsParameter(args, "-extension"))
+                fileExtension = getParameter(args,"-extension");
             folder=getParameter(args, "-folder");
             port=int.Parse(getParameter(args, "-port"));
             if (existsParameter(args, "-tilesize"))
