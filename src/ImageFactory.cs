@@ -37,6 +37,7 @@ namespace tileserver
         public static Byte[] merge(Tiles tiles, int width, int height, int cols, int rows)
         {
             byte[] result = new byte[0];
+            Exception error = null;
             Bitmap targetBitmap = null;
             Graphics g = null;
             try
@@ -53,6 +54,7 @@ namespace tileserver
                         Byte[] data = tiles.ListTiles[index].Data;
                         MemoryStream ms = new MemoryStream(data, 0, data.Length);
                         ms.Write(data, 0, data.Length);
+                        ms.Position = 0;
                         Image image = Image.FromStream(ms, true);
                         if (image != null)
                         {
@@ -71,6 +73,7 @@ namespace tileserver
             }
             catch (Exception e)
             {
+                error = e;
             }
             try
             {
@@ -86,6 +89,8 @@ namespace tileserver
             catch (Exception e)
             {
             }
+            if (error != null)
+                throw error;
             return result;
         }
         public static void merge(Tiles tiles, Tile tile, List<Byte[]> ldata)
@@ -105,6 +110,7 @@ namespace tileserver
                         Byte[] data = ldata.ElementAt(i);
                         MemoryStream ms = new MemoryStream(data, 0, data.Length);
                         ms.Write(data, 0, data.Length);
+                        ms.Position = 0;
                         image = Image.FromStream(ms, true);
                         g.DrawImageUnscaled(image, new Point(0, 0));
                         image.Dispose();
@@ -155,6 +161,7 @@ namespace tileserver
             {
                 MemoryStream ms = new MemoryStream(data, 0, data.Length);
                 ms.Write(data, 0, data.Length);
+                ms.Position = 0;
                 sourceImage = Image.FromStream(ms, true);
                 targetBitmap = new Bitmap(width, height);
                 g = Graphics.FromImage(targetBitmap);
