@@ -90,7 +90,7 @@ namespace tileserver
         public static double distanceOnePixel(double latitude, int zoom)
         {
             double earthRadius = 2 * Math.PI * EARTH_RADIUS;
-            double distancePerPixel = earthRadius * Math.Cos(latitude) / Math.Pow(2, zoom + 8);
+            double distancePerPixel = earthRadius * Math.Cos(ToRadians(latitude)) / Math.Pow(2, zoom + 8);
             return distancePerPixel;
 
         }
