@@ -20,8 +20,9 @@ namespace tileserver.Tests
             Server.WriteMeta(folder, "base", 10, new Dictionary<Point, byte[]> {
                 { new Point(525, 343), Server.Png(256, Color.Red) },
                 { new Point(524, 343), Server.Png(256, Color.Lime) } });
+            // roads' tile lies past 16 MiB in its metatile; no -extension, so .meta
             Server.WriteMeta(folder, "roads", 10, new Dictionary<Point, byte[]> {
-                { new Point(525, 343), Server.Png(256, Color.Transparent, new Rectangle(0, 0, 128, 256), Color.Blue) } });
+                { new Point(525, 343), Server.Png(256, Color.Transparent, new Rectangle(0, 0, 128, 256), Color.Blue) } }, 1 << 24);
             int port;
             Process server = Server.Start(folder, "", out port);
             try
@@ -50,7 +51,7 @@ namespace tileserver.Tests
                 { new Point(1, 2), Server.Png(256, Color.Red) },
                 { new Point(2, 2), Server.Png(256, Color.Lime) } });
             int port, status;
-            Process server = Server.Start(folder, "-wms", out port);
+            Process server = Server.Start(folder, "-wms -extension .meta", out port);
             try
             {
                 byte[] map = Server.Get(port, "/world" + Server.GetMap + "srs=OSGEO&layers=base&bbox=1,2,3&width=512&height=256", out status);
@@ -109,6 +110,8 @@ namespace tileserver.Tests
                 page = Encoding.UTF8.GetString(Server.Get(port, "/" + Server.GetMap + "srs=EPSG:4326&layers=base&bbox=10,10,10,10&width=256&height=256", out status));
                 Assert.Equal(501, status);
                 Assert.Contains("Bad coordinates with given size", page);
+                Server.Get(port, "/" + Server.GetMap + "srs=OSGEO&layers=base&bbox=0,0,1", out status);
+                Assert.Equal(400, status);
             }
             finally
             {
