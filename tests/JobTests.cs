@@ -140,9 +140,13 @@ namespace tileserver.Tests
         [Fact]
         public void TrayShowsBalloonAndCloseAsks()
         {
-            Process trayer = Process.Start(new ProcessStartInfo("trayer", "--edge top --align left") { UseShellExecute = false });
-            // trayer's system tray window, then the icon docked in its panel
-            Server.WaitFor(() => Server.Run("xwininfo", "-root -tree").Contains("\"trayer\": ()"));
+            // trayer's system tray window (now and then trayer cannot open the display at once), then the icon docked in its panel
+            Process trayer = null;
+            for (int i = 0; i < 3 && (trayer == null || trayer.HasExited); i++)
+            {
+                trayer = Process.Start(new ProcessStartInfo("trayer", "--edge top --align left") { UseShellExecute = false });
+                Server.WaitFor(() => trayer.HasExited || Server.Run("xwininfo", "-root -tree").Contains("\"trayer\": ()"));
+            }
             int port;
             Process server = Server.Start(Server.NewFolder(), "", out port);
             try
