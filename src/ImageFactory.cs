@@ -16,7 +16,6 @@ namespace tileserver
             tiles.Zoom = zoom;
             tiles.Width = Program.TILE_SIZE;
             tiles.Height = Program.TILE_SIZE;
-            tiles.Zoom = zoom;
             tiles.Layers = layers;
             tiles.ListTiles = new Tile[cols * rows];
             int index = 0;
