@@ -49,8 +49,6 @@ namespace tileserver
         }
         public static void fillTiles(string path, Tiles tiles)
         {
-            DateTime t1 = DateTime.Now;
-            long miliSeconds = t1.Ticks / TimeSpan.TicksPerMillisecond;
             List<TileReader> trs = new List<TileReader>();
             for (int i = 0; i < tiles.ListTiles.Length; i++)
             {
@@ -62,8 +60,6 @@ namespace tileserver
                 TileReader tr = trs.ElementAt(i);
                 tr.join();
             }
-            DateTime t2 = DateTime.Now;
-            long miliSeconds2 = t2.Ticks / TimeSpan.TicksPerMillisecond;
         }
 
         private static byte[] getTile( string path, string layer, int zoom, int tilex, int tiley)
@@ -102,7 +98,7 @@ namespace tileserver
         }
         private static byte[] getTileFromMeta(String fileName, String layer, int zoom, int indice)
         {
-            byte[] buffer = new byte[0]; ;
+            byte[] buffer = new byte[0];
             FileStream filestream = null;
             BufferedStream streamwriter = null;
             try
