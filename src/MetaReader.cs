@@ -100,15 +100,15 @@ namespace tileserver
         {
             byte[] buffer = new byte[0];
             FileStream filestream = null;
-            BufferedStream streamwriter = null;
+            BufferedStream bufferedstream = null;
             try
             {
                 filestream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
-                streamwriter = new BufferedStream(filestream);
+                bufferedstream = new BufferedStream(filestream);
                 int size = (int)filestream.Length;
                 buffer = new byte[size];
-                streamwriter.Read(buffer, 0, size);
-                streamwriter.Close();
+                bufferedstream.Read(buffer, 0, size);
+                bufferedstream.Close();
                 filestream.Close();
             }
             catch (Exception exp)
@@ -116,7 +116,7 @@ namespace tileserver
             }
             try
             {
-                streamwriter.Close();
+                bufferedstream.Close();
             }
             catch(Exception exp)
             { }
