@@ -89,8 +89,8 @@ namespace tileserver
         }
         public static double distanceOnePixel(double latitude, int zoom)
         {
-            double earthRadius = 2 * Math.PI * EARTH_RADIUS;
-            double distancePerPixel = earthRadius * Math.Cos(ToRadians(latitude)) / Math.Pow(2, zoom + 8);
+            double earthCircumference = 2 * Math.PI * EARTH_RADIUS;
+            double distancePerPixel = earthCircumference * Math.Cos(ToRadians(latitude)) / Math.Pow(2, zoom + 8);
             return distancePerPixel;
 
         }
