@@ -90,8 +90,7 @@ namespace tileserver
         public static double distanceOnePixel(double latitude, int zoom)
         {
             double earthCircumference = 2 * Math.PI * EARTH_RADIUS;
-            double distancePerPixel = earthCircumference * Math.Cos(ToRadians(latitude)) / Math.Pow(2, zoom + 8);
-            return distancePerPixel;
+            return earthCircumference * Math.Cos(ToRadians(latitude)) / Math.Pow(2, zoom + 8);
 
         }
         public static double distanceOnePixel(int x,int y, int zoom)
@@ -100,8 +99,7 @@ namespace tileserver
             double lat1= YToLatitude(y, zoom);
             double lon2 = XToLongitude(x+1, zoom);
             double lat2 = YToLatitude(y, zoom);
-            double distancia = getDistance(lat1, lon1, lat2, lon2);
-            return distancia;
+            return getDistance(lat1, lon1, lat2, lon2);
         }
         private static double ToRadians(double degrees)
         {

@@ -87,8 +87,7 @@ namespace tileserver
             try
             {
                 String metaname = path + "/" + layer +  "/" + zoom + "/" + r8x + "/" + r4x + "/" + r2x + "/" + r1x + "/" + core1x + Program.fileExtension;
-                byte[] data = getTileFromMeta(metaname, layer, zoom,  dm8i);
-                return data;
+                return getTileFromMeta(metaname, layer, zoom,  dm8i);
             }
             catch (Exception exp)
             {
@@ -185,8 +184,7 @@ namespace tileserver
         {
             byte[] bytes = new byte[longitud];
             System.Array.Copy(datos, apuntador, bytes, 0, longitud);
-            string s = System.Text.Encoding.UTF8.GetString(bytes);
-            return s;
+            return System.Text.Encoding.UTF8.GetString(bytes);
         }
         private static int readInt(byte[] datos, int apuntador)
         {
@@ -194,8 +192,7 @@ namespace tileserver
             int p2 = (datos[apuntador++] & 0xff) << 8;
             int p3 = (datos[apuntador++] & 0xff) << 16;
             int p4 = (datos[apuntador++] & 0xff) << 24;
-            int valor = p1 + p2 + p3 + p4;
-            return valor;
+            return p1 + p2 + p3 + p4;
         }
 
 
